@@ -5,6 +5,8 @@ using System.Security.Cryptography.Xml;
 using System.Xml;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
+using GALREVAN.SignService.Business;
+using SignService.Common.HashSignature.Pdf;
 using Xunit;
 
 public class SignJobTests(SigningHost host) : IClassFixture<SigningHost>
@@ -21,16 +23,7 @@ public class SignJobTests(SigningHost host) : IClassFixture<SigningHost>
     [Fact]
     public async Task Pdf_SignedAfterConfirm_VerifiesAndIsCached()
     {
-        var pdf = new MemoryStream();
-        var document = new Document();
-        PdfWriter.GetInstance(document, pdf);
-        document.Open();
-        document.Add(new Paragraph("Page one"));
-        document.NewPage();
-        document.Add(new Paragraph("Page two"));
-        document.Close();
-
-        var (result, cert) = await host.SignConfirmed("contract.pdf", pdf.ToArray(), "Signed by A", 2);
+        var (result, cert) = await host.SignConfirmed("contract.pdf", TwoPagePdf(), "Signed by A", 2);
 
         var fields = new PdfReader(result.Content).AcroFields;
         var name = Assert.Single(fields.GetSignatureNames());
@@ -39,6 +32,40 @@ public class SignJobTests(SigningHost host) : IClassFixture<SigningHost>
         Assert.Equal(cert.RawData, pkcs7.SigningCertificate.GetEncoded());
         Assert.Equal([2f, 10, 10, 250, 100], fields.GetFieldPositions(name));
         Assert.Same(result, await host.Service.GetSignStatus(result.TransactionId!));
+    }
+
+    [Fact]
+    public async Task Pdf_SignOption_DrawsCommentsAndEveryView()
+    {
+        var cert = (await host.Service.GetAccountCert(SigningHost.User))![0];
+        var option = new SignOption
+        {
+            Text = "Signed by A",
+            RenderMode = RenderMode.TextOnly,
+            SignatureViews = [new() { Page = 1, Rectangle = "10,10,250,100" }, new() { Page = 2, Rectangle = "300,10,550,100" }],
+            SignatureViewComment = [new() { Page = 2, Rectangle = "50,700,400,740", Text = "Approved" }],
+        };
+        var pending = await host.Service.Sign(SigningHost.User, TwoPagePdf(), "b.pdf", cert.cert_subject!, option);
+        await host.Answer("confirm", pending.TransactionId!);
+        var reader = new PdfReader((await host.Service.GetSignStatus(pending.TransactionId!)).Content);
+
+        Assert.True(reader.AcroFields.VerifySignature("Signature1").Verify());
+        var page2 = Encoding.Latin1.GetString(reader.GetPageContent(2));
+        Assert.Contains("(Approved)Tj", page2);
+        Assert.Contains("(Signed by A)Tj", page2);
+    }
+
+    private static byte[] TwoPagePdf()
+    {
+        var pdf = new MemoryStream();
+        var document = new Document();
+        PdfWriter.GetInstance(document, pdf);
+        document.Open();
+        document.Add(new Paragraph("Page one"));
+        document.NewPage();
+        document.Add(new Paragraph("Page two"));
+        document.Close();
+        return pdf.ToArray();
     }
 
     [Fact]
