@@ -93,14 +93,14 @@ namespace SignService.Common.HashSignature.Pdf
                 _appearance.Render = PdfSignatureAppearance.SignatureRender.GraphicAndDescription;
             }
             // The first view is the signature field's widget; the others show the same text or image.
-            for (var i = 0; i < _views.Count; i++)
+            if (_views.Count > 0)
+                _appearance.SetVisibleSignature(ParseRectangle(_views[0].Rectangle), _views[0].Page, null);
+            foreach (var view in _views.Skip(1))
             {
-                if (i == 0)
-                    _appearance.SetVisibleSignature(ParseRectangle(_views[0].Rectangle), _views[0].Page, null);
-                else if (!string.IsNullOrEmpty(_appearance.Layer2Text))
-                    DrawText(stamper.GetOverContent(_views[i].Page), _views[i].Rectangle, _appearance.Layer2Text, font);
+                if (!string.IsNullOrEmpty(_appearance.Layer2Text))
+                    DrawText(stamper.GetOverContent(view.Page), view.Rectangle, _appearance.Layer2Text, font);
                 else if (_image != null)
-                    DrawImage(stamper.GetOverContent(_views[i].Page), _views[i].Rectangle, _image);
+                    DrawImage(stamper.GetOverContent(view.Page), view.Rectangle, _image);
             }
             _appearance.CryptoDictionary = new PdfSignature(PdfName.AdobePpklite, PdfName.AdbePkcs7Detached)
             {
