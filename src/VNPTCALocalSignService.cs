@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using RestSharp;
 using System.Net.Http;
 using System.Net;
+using System.Collections.Concurrent;
 using GALREVAN.Framework.Cache;
 
 namespace GALREVAN.SignProvider.VNPTCA
@@ -20,10 +21,10 @@ namespace GALREVAN.SignProvider.VNPTCA
         private readonly ICacheService _cacheService;
         /// <summary>
         /// Maps transaction id to the signer that produced its hash; the embed step needs that same
-        /// signer. It is a plain Dictionary on a singleton, held only in process memory, and an
-        /// entry is removed only after a successful result.
+        /// signer. It is a ConcurrentDictionary, as the singleton serves concurrent requests, held
+        /// only in process memory; an entry is removed once the result is signed, rejected or expired.
         /// </summary>
-        private readonly Dictionary<string, IHashSigner> _signerCache = [];
+        private readonly ConcurrentDictionary<string, IHashSigner> _signerCache = new();
         public VNPTCALocalSignService(VNPTCASignSettings settings, ICacheService cacheService)
         {
             _settings = settings ?? throw new ArgumentNullException(nameof(settings));
@@ -31,6 +32,7 @@ namespace GALREVAN.SignProvider.VNPTCA
         }
         /// <summary>
         /// Codes returned: 200 signed, 500 rejected or any status other than PENDING without data,
+        /// or when the status request fails or no signer is held here for a signed transaction,
         /// 400 still pending (Message carries the raw status).
         /// </summary>
         public async Task<SignStatus> GetSignStatus(string transactionId)
@@ -43,7 +45,7 @@ namespace GALREVAN.SignProvider.VNPTCA
                 return cached;
             }
             // Yields null when no signer is stored for this id, for example on another process or
-            // after a restart; the success branch below then dereferences it.
+            // after a restart; the signed document cannot then be built here.
             var signer = _signerCache.FirstOrDefault(x => x.Key == transactionId).Value;
 
             SignStatus result = new()
@@ -51,8 +53,20 @@ namespace GALREVAN.SignProvider.VNPTCA
                 TransactionId = transactionId
             };
             var res = await GetStatusAPI(transactionId);
+            if (res == null)
+            {
+                result.Message = "Sign status request failed";
+                result.Code = 500;
+                return result;
+            }
             if (res.data != null && res.data.signatures != null)
             {
+                if (signer == null)
+                {
+                    result.Message = "Signer not found";
+                    result.Code = 500;
+                    return result;
+                }
                 // Only the first returned signature is used; the signer embeds it into the
                 // document it hashed.
                 var dataToBeSigned = signer.Sign(res.data.signatures[0].signature_value);
@@ -61,13 +75,13 @@ namespace GALREVAN.SignProvider.VNPTCA
                 result.Message = "Ký thành công!";
                 result.Code = 200;
                 await _cacheService.Set(transactionId + "-result", result);
-                // The signer is dropped only here; rejected or timed-out transactions keep their
-                // entry.
-                _signerCache.Remove(transactionId);
+                _signerCache.TryRemove(transactionId, out _);
                 return result;
             }
             else if (res.message != "PENDING")
             {
+                // Rejected or timed out: the signer is no longer needed.
+                _signerCache.TryRemove(transactionId, out _);
                 if (res.message == "REJECTED")
                 {
                     result.Message = "Yêu cầu ký đã bị hủy!";
@@ -99,9 +113,8 @@ namespace GALREVAN.SignProvider.VNPTCA
             {
                 option.Logo = customImage;
             }
-            var fileExt = Path.GetExtension(fileName);
-            // Dispatches on the exact extension, which is case-sensitive: ".PDF" or ".XML" fall
-            // through to the Office signer.
+            var fileExt = Path.GetExtension(fileName).ToLowerInvariant();
+            // Dispatches on the extension in lower case, so ".PDF" is signed as a PDF.
             return fileExt switch
             {
                 ".pdf" => await SignPdf(uid, fileContent, fileName, certSubject, option),
@@ -112,7 +125,7 @@ namespace GALREVAN.SignProvider.VNPTCA
         public async Task<SignStatus> Sign(string uid, byte[] fileContent, string fileName, string certSubject, SignOption option)
         {
 
-            var fileExt = Path.GetExtension(fileName);
+            var fileExt = Path.GetExtension(fileName).ToLowerInvariant();
             return fileExt switch
             {
                 ".pdf" => await SignPdf(uid, fileContent, fileName, certSubject, option),
@@ -145,9 +158,16 @@ namespace GALREVAN.SignProvider.VNPTCA
             var hashCalculation = System.BitConverter.ToString(Convert.FromBase64String(signer.GetSecondHashAsBase64())).Replace("-", "").ToLower();
             // The hex hash is sent both as the data to sign and as the transaction id.
             var transaction = await SignAPI(uid, hashCalculation, fileName, hashCalculation, cert.serial_number, "pdf");
-            // SignAPI returns the response data as is, with no null check; a failed request leaves
-            // transaction null here. Add throws if the returned id is already stored.
-            _signerCache.Add(transaction.transaction_id, signer);
+            // SignAPI returns null when the request fails or the response has no data.
+            if (transaction?.transaction_id == null)
+            {
+                return new SignStatus
+                {
+                    Code = 500,
+                    Message = "Sign request failed"
+                };
+            }
+            _signerCache.TryAdd(transaction.transaction_id, signer);
             // Polls once right away; callers usually get a 400 pending status and must poll again
             // with the transaction id.
             return await GetSignStatus(transaction.transaction_id);
@@ -172,7 +192,15 @@ namespace GALREVAN.SignProvider.VNPTCA
 
             var hashCalculation = System.BitConverter.ToString(Convert.FromBase64String(signer.GetSecondHashAsBase64())).Replace("-", "").ToLower();
             var transaction = await SignAPI(uid, hashCalculation, fileName, hashCalculation, cert.serial_number, "xml");
-            _signerCache.Add(transaction.transaction_id, signer);
+            if (transaction?.transaction_id == null)
+            {
+                return new SignStatus
+                {
+                    Code = 500,
+                    Message = "Sign request failed"
+                };
+            }
+            _signerCache.TryAdd(transaction.transaction_id, signer);
             return await GetSignStatus(transaction.transaction_id);
         }
         public async Task<SignStatus> SignOffice(string uid, byte[] fileContent, string fileName, string certSubject, SignOption option)
@@ -191,7 +219,15 @@ namespace GALREVAN.SignProvider.VNPTCA
             var hashCalculation = System.BitConverter.ToString(Convert.FromBase64String(signer.GetSecondHashAsBase64())).Replace("-", "").ToLower();
             // Office files are sent with file_type "xml".
             var transaction = await SignAPI(uid, hashCalculation, fileName, hashCalculation, cert.serial_number, "xml");
-            _signerCache.Add(transaction.transaction_id, signer);
+            if (transaction?.transaction_id == null)
+            {
+                return new SignStatus
+                {
+                    Code = 500,
+                    Message = "Sign request failed"
+                };
+            }
+            _signerCache.TryAdd(transaction.transaction_id, signer);
             return await GetSignStatus(transaction.transaction_id);
         }
         public async Task<List<SignService.Business.UserCertificate>?> GetAccountCert(string uid)
@@ -222,15 +258,14 @@ namespace GALREVAN.SignProvider.VNPTCA
             }
             return signCert;
         }
-        private async Task<ResStatus> GetStatusAPI(string transactionId)
+        private async Task<ResStatus?> GetStatusAPI(string transactionId)
         {
             // Sent as a POST with an empty JSON body "{}".
             var txtRes = await MakeRequest(new { }, _settings.BaseUrl + "/sca/sp769/v1/signatures/sign/" + transactionId + "/status");
-            // MakeRequest returns null on failure, and a null string passed to DeserializeObject
-            // throws ArgumentNullException.
-            return JsonConvert.DeserializeObject<ResStatus>(txtRes);
+            // MakeRequest returns null on failure, which is passed on as a null status.
+            return txtRes == null ? null : JsonConvert.DeserializeObject<ResStatus>(txtRes);
         }
-        private async Task<DataSign> SignAPI(string uid, string data_to_be_signed, string fileName, string transactionId, string serialNumber, string fileType)
+        private async Task<DataSign?> SignAPI(string uid, string data_to_be_signed, string fileName, string transactionId, string serialNumber, string fileType)
         {
             var signFiles = new List<SignFile>();
             var fileSign = new SignFile
@@ -251,8 +286,8 @@ namespace GALREVAN.SignProvider.VNPTCA
                 serial_number = serialNumber
             };
             var txtRes = await MakeRequest(signData, _settings.BaseUrl + "/sca/sp769/v1/signatures/sign");
-            var res = JsonConvert.DeserializeObject<ResSign>(txtRes);
-            return res.data;
+            var res = txtRes == null ? null : JsonConvert.DeserializeObject<ResSign>(txtRes);
+            return res?.data;
         }
         private async Task<List<SignService.Business.UserCertificate>?> GetAccountCertAPI(string uid, string transactionId)
         {
@@ -265,10 +300,9 @@ namespace GALREVAN.SignProvider.VNPTCA
                 serial_number = ""
             };
             var txtRes = await MakeRequest(getCertData, _settings.BaseUrl + "/sca/sp769/v1/credentials/get_certificate");
-            var res = JsonConvert.DeserializeObject<ResGetCert>(txtRes);
-            // On a null response this returns null, but a response with null data throws
-            // NullReferenceException.
-            return res?.data.user_certificates;
+            var res = txtRes == null ? null : JsonConvert.DeserializeObject<ResGetCert>(txtRes);
+            // A failed request or a response with no data returns null.
+            return res?.data?.user_certificates;
         }
         /// <summary>
         /// Returns the body only on HTTP 200; transport errors, exceptions and any other status

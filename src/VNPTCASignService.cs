@@ -59,7 +59,7 @@ namespace GALREVAN.SignProvider.VNPTCA
             else
             {
                 signStatus.Message = "Signer not confirm from App";
-                signStatus.Code = 200;
+                signStatus.Code = 400;
                 return signStatus;
             }
 
@@ -213,10 +213,11 @@ namespace GALREVAN.SignProvider.VNPTCA
         private async Task<string?> MakeRequest(object req, string serviceUri)
         {
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.ServerCertificateValidationCallback -= ValidateRemoteCertificate;
             System.Net.ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
             // client
             var option = new RestClientOptions(serviceUri);
-            var client = new RestClient(option);
+            using var client = new RestClient(option);
 
             // call api
             var request = new RestRequest()
@@ -234,11 +235,13 @@ namespace GALREVAN.SignProvider.VNPTCA
             }
             catch (Exception ex)
             {
+                Console.WriteLine("Exception: " + ex.Message);
                 return null;
             }
 
             if (response.ErrorException != null)
             {
+                Console.WriteLine("Error: " + response.ErrorException);
                 return null;
             }
             return response.StatusCode != System.Net.HttpStatusCode.OK ? null : response.Content;

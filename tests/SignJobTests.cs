@@ -23,7 +23,7 @@ public class SignJobTests(SigningHost host) : IClassFixture<SigningHost>
     [Fact]
     public async Task Pdf_SignedAfterConfirm_VerifiesAndIsCached()
     {
-        var (result, cert) = await host.SignConfirmed("contract.pdf", TwoPagePdf(), "Signed by A", 2);
+        var (result, cert) = await host.SignConfirmed("contract.PDF", TwoPagePdf(), "Signed by A", 2);
 
         var fields = new PdfReader(result.Content).AcroFields;
         var name = Assert.Single(fields.GetSignatureNames());
@@ -82,6 +82,16 @@ public class SignJobTests(SigningHost host) : IClassFixture<SigningHost>
 
         var notHeld = await host.Service.Sign(SigningHost.User, [], "a.pdf", "CN=Somebody Else", "", "");
         Assert.Equal((400, "Certificate not found"), (notHeld.Code, notHeld.Message));
+
+        var confirmed = await host.Service.Sign(SigningHost.User, Encoding.UTF8.GetBytes("<TDiep/>"), "b.xml", cert.cert_subject!, "", "");
+        await host.Answer("confirm", confirmed.TransactionId!);
+        var elsewhere = await host.CreateService(host.Url).GetSignStatus(confirmed.TransactionId!);
+        Assert.Equal((500, "Signer not found"), (elsewhere.Code, elsewhere.Message));
+
+        var unreachable = host.CreateService(host.Url + "/missing");
+        var failed = await unreachable.GetSignStatus(confirmed.TransactionId!);
+        Assert.Equal((500, "Sign status request failed"), (failed.Code, failed.Message));
+        Assert.Null(await unreachable.GetAccountCert(SigningHost.User));
     }
 
     [Fact]

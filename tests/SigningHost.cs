@@ -15,22 +15,28 @@ public sealed class SigningHost : IAsyncLifetime
     public const string User = "user1";
     private WebApplication _remote = null!;
     public ISignService Service { get; private set; } = null!;
-    private string Url => _remote.Urls.First();
+    public string Url => _remote.Urls.First();
 
     public async Task InitializeAsync()
     {
         _remote = RemoteSigningApp.Create(["--urls", "http://127.0.0.1:0"]);
         await _remote.StartAsync();
+        Service = CreateService(Url);
+    }
+
+    /// <summary>The provider as a host joins it, in a process of its own, against baseUrl.</summary>
+    public ISignService CreateService(string baseUrl)
+    {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
-            ["SignSettings:BaseUrl"] = Url,
+            ["SignSettings:BaseUrl"] = baseUrl,
             ["SignSettings:ClientId"] = _remote.Configuration["ClientId"],
             ["SignSettings:ClientSecret"] = _remote.Configuration["ClientSecret"],
             ["SignServiceSettings:Provider"] = "VNPTCA",
         }).Build();
         var services = new ServiceCollection().AddMemoryCache().AddSingleton<ICacheService, MemoryCacheService>();
         services.RegisterVNPTCAComponents(configuration);
-        Service = services.BuildServiceProvider().GetRequiredService<ISignService>();
+        return services.BuildServiceProvider().GetRequiredService<ISignService>();
     }
 
     public async Task DisposeAsync() => await _remote.DisposeAsync();
