@@ -113,7 +113,7 @@ namespace GALREVAN.SignProvider.VNPTCA
             {
                 option.Logo = customImage;
             }
-            var fileExt = Path.GetExtension(fileName).ToLowerInvariant();
+            var fileExt = Path.GetExtension(fileName)?.ToLowerInvariant();
             // Dispatches on the extension in lower case, so ".PDF" is signed as a PDF.
             return fileExt switch
             {
@@ -125,7 +125,7 @@ namespace GALREVAN.SignProvider.VNPTCA
         public async Task<SignStatus> Sign(string uid, byte[] fileContent, string fileName, string certSubject, SignOption option)
         {
 
-            var fileExt = Path.GetExtension(fileName).ToLowerInvariant();
+            var fileExt = Path.GetExtension(fileName)?.ToLowerInvariant();
             return fileExt switch
             {
                 ".pdf" => await SignPdf(uid, fileContent, fileName, certSubject, option),
