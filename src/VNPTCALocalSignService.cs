@@ -69,8 +69,8 @@ namespace GALREVAN.SignProvider.VNPTCA
                 }
                 // Only the first returned signature is used; the signer embeds it into the
                 // document it hashed.
-                var dataToBeSigned = signer.Sign(res.data.signatures[0].signature_value);
-                result.Content = dataToBeSigned;
+                var signedDocument = signer.Sign(res.data.signatures[0].signature_value);
+                result.Content = signedDocument;
                 result.ContentType = "application/octet-stream";
                 result.Message = "Ký thành công!";
                 result.Code = 200;
