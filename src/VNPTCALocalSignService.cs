@@ -319,9 +319,7 @@ namespace GALREVAN.SignProvider.VNPTCA
                     return errors == System.Net.Security.SslPolicyErrors.None;
                 }
             };
-            // This HttpClient is never used to send; RestSharp wraps the handler through
-            // ConfigureMessageHandler.
-            var httpClient = new HttpClient(httpClientHandler);
+            // RestSharp wraps the handler through ConfigureMessageHandler.
             var options = new RestClientOptions(serviceUri)
             {
                 ConfigureMessageHandler = _ => httpClientHandler
@@ -347,8 +345,7 @@ namespace GALREVAN.SignProvider.VNPTCA
             }
             finally
             {
-                // Ensure that both `httpClient` and `httpClientHandler` are disposed.
-                httpClient?.Dispose();
+                // Ensure that `httpClientHandler` is disposed.
                 httpClientHandler?.Dispose();
             }
 
