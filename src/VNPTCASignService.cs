@@ -68,7 +68,7 @@ namespace GALREVAN.SignProvider.VNPTCA
         public async Task<SignStatus> SignPdf(string uid, byte[] fileContent, string fileName, string certSubject,
             string signatureText, string customImage, string rectangle, string page, int renderMode = 4, int fontSize = 13, string fontColor = "#000000")
         {
-            var certData = (await GetAccountCertData(uid, certSubject));
+            var certData = await GetAccountCertData(uid, certSubject);
             if (certData == null)
             {
                 return new SignStatus
@@ -194,8 +194,7 @@ namespace GALREVAN.SignProvider.VNPTCA
             request.sp_password = _settings.ClientSecret;
             request.signerCert = request.signerCert.Replace("\r\n", "");
             var rs = await MakeRequest(request, _settings.BaseUrlExternal + "/rest/v2/signature/calculateHash");
-            CalculateHashResponseModel resStatus = JsonConvert.DeserializeObject<CalculateHashResponseModel>(rs);
-            return resStatus;
+            return JsonConvert.DeserializeObject<CalculateHashResponseModel>(rs);
         }
 
         private async Task<SignExternalResponseModel> SignExternalAPI(SignExternalModel request)
@@ -203,8 +202,7 @@ namespace GALREVAN.SignProvider.VNPTCA
             request.sp_id = _settings.ClientId;
             request.sp_password = _settings.ClientSecret;
             var rs = await MakeRequest(request, _settings.BaseUrlExternal + "/rest/v2/signature/signExternal");
-            SignExternalResponseModel resStatus = JsonConvert.DeserializeObject<SignExternalResponseModel>(rs);
-            return resStatus;
+            return JsonConvert.DeserializeObject<SignExternalResponseModel>(rs);
 
         }
         #endregion
